@@ -100,7 +100,7 @@ public static class GameLauncher
                 chosen = matches.FirstOrDefault();
 
             // A true result from the headless pass ends routing before any profile is applied.
-            if (chosen != null && w.PageProcess.AfterAttach(headless: true)) return;
+            if (chosen != null && w.PageProcess.AfterAttach(trainerFound: true)) return;
 
             if (chosen != null)
             {
@@ -128,7 +128,7 @@ public static class GameLauncher
                 w.Status(antiCheat.Count > 0
                     ? Loc.Pick("⚠ Anti-cheat détecté : " + string.Join(", ", antiCheat), "⚠ Anti-cheat detected: " + string.Join(", ", antiCheat))
                     : Loc.Pick("Attaché à " + proc.ProcessName, "Attached to " + proc.ProcessName), antiCheat.Count == 0);
-                w.PageProcess.AfterAttach(headless: false);
+                w.PageProcess.AfterAttach(trainerFound: false);
             }
         }
         catch (Exception ex)

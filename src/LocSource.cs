@@ -15,7 +15,7 @@ public sealed class LocSource : INotifyPropertyChanged
     private LocSource()
     {
         // The singleton lives as long as the app, so this subscription is never removed.
-        Loc.Changed += _ =>
+        Loc.Changed += lang =>
         {
             // Loc.Changed peut venir d'un thread secondaire : PropertyChanged sur une liaison WPF veut le thread UI.
             var d = System.Windows.Application.Current?.Dispatcher;

@@ -11,7 +11,7 @@ public partial class RenameWindow : Window
     public RenameWindow(string current, string? prompt = null, string? okLabel = null)
     {
         InitializeComponent();
-        Views.WindowTheme.ApplyDarkTitleBar(this);
+        WindowTheme.ApplyDarkTitleBar(this);
         if (prompt is not null) PromptTxt.Text = prompt;
         if (okLabel is not null) OkBtn.Content = okLabel;
         NameBox.Text = current;

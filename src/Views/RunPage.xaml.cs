@@ -1467,7 +1467,7 @@ public partial class RunPage : UserControl
                     ["origin"] = "run"
                 });
                 var names = string.Join(", ",
-                    report.Results.Where(r => r.Status != CheatMigrationStatus.Lost).Select(r => r.CheatName));
+                    report.Results.Where(r => r.Status != CheatMigrationStatus.Failed).Select(r => r.CheatName));
                 var header = Loc.F("Wall.MigrationPreview", report.MigratedCount, report.TotalCheats, names);
                 var unlocked = _w.OpenLicenseDialog(ProFeature.SmartMigration, header)
                     && _w.Ctx.License.HasAccess(ProFeature.SmartMigration);

@@ -1,0 +1,107 @@
+using System.Diagnostics;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace GameTrainer.Core;
+
+/// <summary>A saved profile: the game it targets and its tweaks. Stored as JSON in its own folder of the config store.</summary>
+public sealed class GameConfig
+{
+    public string Title { get; set; } = "";
+    public string Game { get; set; } = "";
+    public string ProcessName { get; set; } = "";
+    /// <summary>The game build the tweaks were found on; null for a profile that isn't tied to a build.</summary>
+    public GameTarget? Target { get; set; }
+    public List<CheatSpec> Cheats { get; set; } = new();
+    /// <summary>The catalog entry this profile was imported from, if any.</summary>
+    public string? CatalogId { get; set; }
+    /// <summary>Launch keys (pid + start time) of game launches on which the profile was seen working.</summary>
+    public List<string> Launches { get; set; } = new();
+    /// <summary>True once the profile was edited or saved by the app after an import.</summary>
+    public bool Imported { get; set; }
+
+    internal static readonly JsonSerializerOptions Json = new()
+    {
+        WriteIndented = true,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    public List<string> CheckTarget(Process proc) => throw new NotImplementedException();
+
+    public void Save(string? path, bool flagImported = false) => throw new NotImplementedException();
+}
+
+/// <summary>One tweak of a profile: where its value lives and what to write there.</summary>
+public sealed class CheatSpec
+{
+    public string Name { get; set; } = "";
+    public WriteSpec Write { get; set; } = new();
+    /// <summary>The tweak's own hotkey, as <see cref="HotkeyMap.Binding.ToString"/> text; empty for none.</summary>
+    public string Hotkey { get; set; } = "";
+    public bool Pinned { get; set; }
+    public bool AutoEnable { get; set; }
+    /// <summary>The value the scan found it holding.</summary>
+    public double? ScanValue { get; set; }
+    public ScanValueType Type { get; set; } = ScanValueType.Int32;
+    /// <summary>A direct address, used when no pointer chain resolves.</summary>
+    public long? Address { get; set; }
+    /// <summary>Pointer chains to the value, tried in order.</summary>
+    public List<PointerChain> Pointers { get; set; } = new();
+    /// <summary>Chains to the HUD copies of the value, written together with it.</summary>
+    public List<PointerChain> MirrorPointers { get; set; } = new();
+}
+
+/// <summary>What a tweak writes: the operation (set, freeze, floor, ratchet, add, subtract) and its parameters.</summary>
+public sealed class WriteSpec
+{
+    public string Operation { get; set; } = "set";
+    public double Value { get; set; }
+    public double Delta { get; set; }
+    public int PeriodMs { get; set; } = 100;
+    public bool RestoreOnExit { get; set; }
+}
+
+public enum ScanValueType { Int32, Int64, Float, Double }
+
+/// <summary>A module-relative pointer chain: start at <see cref="Module"/> + <see cref="BaseOffset"/>, then for each
+/// offset read a pointer and add the offset. With no module the base offset is an absolute address.</summary>
+public sealed class PointerChain
+{
+    public string? Module { get; set; }
+    public long BaseOffset { get; set; }
+    public List<long> Offsets { get; set; } = new();
+
+    /// <summary>The final address, or null when the module is missing or a pointer can't be read.</summary>
+    public long? Resolve(IMemorySource mem)
+    {
+        long addr = BaseOffset;
+        if (Module is not null)
+        {
+            if (mem.FindModule(Module) is not { } m) return null;
+            addr += m.Base;
+        }
+        foreach (var off in Offsets)
+        {
+            if (mem.ReadPointer(addr) is not { } p || p == 0) return null;
+            addr = p + off;
+        }
+        return addr;
+    }
+}
+
+/// <summary>Identifies one build of a game from its executable.</summary>
+public sealed class GameTarget
+{
+    public string ExeName { get; set; } = "";
+    public string? FileVersion { get; set; }
+    public long FileSize { get; set; }
+    /// <summary>SHA-256 of the executable, hex.</summary>
+    public string? Sha256 { get; set; }
+    /// <summary>The store's id of the game (Steam app id), when the store's files tell it.</summary>
+    public string? StoreGameId { get; set; }
+
+    public static GameTarget FromProcess(Process proc) => throw new NotImplementedException();
+
+    public IReadOnlyList<string> CompareTo(GameTarget other) => throw new NotImplementedException();
+}

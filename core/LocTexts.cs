@@ -1,0 +1,8 @@
+namespace GameTrainer.Core;
+
+public static partial class Loc
+{
+    static readonly Dictionary<string, (string Fr, string En)> Texts = new()
+    {
+    };
+}
