@@ -27,6 +27,8 @@ public sealed partial class ConfigStore
     public static bool IsSameFile(string? a, string? b) => throw new NotImplementedException();
     public static void ExportTo(GameConfig config, string path) => throw new NotImplementedException();
     public string CoverPath(Entry entry) => throw new NotImplementedException();
+    /// <summary>Saves <paramref name="config"/> as a new profile in its own folder; returns the profile file's path.</summary>
+    public string Add(GameConfig config) => throw new NotImplementedException();
     public (GameConfig Config, string Path) ImportFrom(string file) => throw new NotImplementedException();
     public (GameConfig? Config, string? Path) ReplaceLoaded(string? loadedPath, GameConfig? loaded, string writtenPath, GameConfig written) => throw new NotImplementedException();
     public void Rename(Entry entry, string newTitle) => throw new NotImplementedException();

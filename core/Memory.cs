@@ -23,10 +23,6 @@ public static class ProcessFinder
     public static List<Process> Find(string processName) => throw new NotImplementedException();
 }
 
-/// <summary>A value scan over the source's readable regions.</summary>
-public sealed class ScanSession
-{
-}
 
 public sealed class PatchEngine : IDisposable
 {

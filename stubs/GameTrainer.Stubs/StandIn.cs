@@ -12,6 +12,10 @@ public static class StandIn
         builder.WebHost.UseUrls(url);
         builder.Logging.ClearProviders();
         var app = builder.Build();
+        app.MapCatalog(dataDir);
+        app.MapLicense();
+        app.MapTelemetry(dataDir);
+        app.MapUpdates(dataDir);
         return app;
     }
 }
