@@ -163,7 +163,6 @@ public sealed class HotkeyHook : IDisposable
     readonly HotkeyMap _map;
     readonly LowLevelKeyboardProc _proc;   // kept alive: the hook calls it from native code
     readonly Thread _thread;
-    readonly HashSet<int> _held = new();   // matched keys currently down (hook thread only)
     uint _threadId;
 
     public HotkeyHook(HotkeyMap map)
@@ -207,18 +206,12 @@ public sealed class HotkeyHook : IDisposable
         if (code < 0) return CallNextHookEx(0, code, wParam, lParam);
         int vk = Marshal.ReadInt32(lParam);
         int msg = (int)wParam;
-        if (msg is WM_KEYUP or WM_SYSKEYUP)
-            return _held.Remove(vk) && _map.SuppressAll ? 1 : CallNextHookEx(0, code, wParam, lParam);
         if (msg is not (WM_KEYDOWN or WM_SYSKEYDOWN)) return CallNextHookEx(0, code, wParam, lParam);
 
         var (action, extra) = Match(_map, ExtraMatch, vk, Down(VK_CONTROL), Down(VK_MENU), Down(VK_SHIFT));
         if (action is null && extra is null) return CallNextHookEx(0, code, wParam, lParam);
-        // Auto-repeat of a held key fires once.
-        if (_held.Add(vk))
-        {
-            if (action is { } a) Triggered?.Invoke(a);
-            else ExtraTriggered?.Invoke(extra!);
-        }
+        if (action is { } a) Triggered?.Invoke(a);
+        else ExtraTriggered?.Invoke(extra!);
         return _map.SuppressAll ? 1 : CallNextHookEx(0, code, wParam, lParam);
     }
 
@@ -230,7 +223,7 @@ public sealed class HotkeyHook : IDisposable
         _thread.Join();
     }
 
-    const int WH_KEYBOARD_LL = 13, WM_KEYDOWN = 0x100, WM_KEYUP = 0x101, WM_SYSKEYDOWN = 0x104, WM_SYSKEYUP = 0x105;
+    const int WH_KEYBOARD_LL = 13, WM_KEYDOWN = 0x100, WM_SYSKEYDOWN = 0x104;
     const uint WM_QUIT = 0x12;
     const int VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12;
 
