@@ -141,9 +141,7 @@ public partial class ScanPage : UserControl
         Ctx.Session?.RestoreProbe(Ctx.Memory);
         Ctx.Session = null;
         _watch?.ResetBaseline();
-        _rows = new();
-        CandList.ItemsSource = _rows;
-        CountText.Text = "";
+        ClearRows();
         SyncButtons();
         SyncCoach();
     }
@@ -196,12 +194,13 @@ public partial class ScanPage : UserControl
     private async Task StartScanAsync(string name, double? value, bool hunt)
     {
         if (_busy) { _w.Status(Busy); return; }
-        if (Ctx.Memory is not { } mem) { _w.Status(Loc.Pick("Attache d'abord un jeu (page ①)", "Attach a game first (step ①)")); return; }
+        if (Ctx.Memory is not { } mem) { _w.Status(NotAttached); return; }
         RestorePendingProbe();
         var type = (ScanValueType)Math.Max(0, TypeCombo.SelectedIndex);
         var session = hunt ? ScanSession.ForPointsHunt(mem, name, type) : new ScanSession(mem, name, type);
         Ctx.Session = session;
         _watch?.ResetBaseline();
+        ClearRows();
         Interlocked.Increment(ref Ctx.ScansCount);
         _w.Status(hunt
             ? Loc.Pick($"Chasse aux vrais points de « {name} » (2..10000)…", $"Hunting the real points of '{name}' (2..10000)…")
@@ -292,10 +291,11 @@ public partial class ScanPage : UserControl
         => ReferenceEquals(Ctx.Memory, mem) && ReferenceEquals(Ctx.Session, session);
 
     private static string Busy => Loc.Pick("⏳ Patiente : une étape est en cours", "⏳ Wait: a step is running");
+    private static string NotAttached => Loc.Pick("Attache d'abord un jeu (page ①)", "Attach a game first (step ①)");
 
     /// <summary>Why the scan can't act now, or null.</summary>
     private string? Refusal(bool needCandidates)
-        => Ctx.Memory is null ? Loc.Pick("Attache d'abord un jeu (page ①)", "Attach a game first (step ①)")
+        => Ctx.Memory is null ? NotAttached
             : _busy ? Busy
             : Ctx.Session is not { Started: true } s ? Loc.Pick("Lance d'abord un scan", "Run a scan first")
             : needCandidates && s.Count == 0 ? Loc.Pick("Plus aucun candidat : annule l'étape ou recommence", "No candidates left: undo the step or start over")
@@ -387,7 +387,7 @@ public partial class ScanPage : UserControl
     {
         if (Refusal(true) is { } refused) return refused;
         var s = Ctx.Session!;
-        if (Ctx.Process is not { } proc) return Loc.Pick("Attache d'abord un jeu (page ①)", "Attach a game first (step ①)");
+        if (Ctx.Process is not { } proc) return NotAttached;
         if (s.Pick(SelectedAddress()) is not { } pick)
             return Loc.Pick("Choisis un candidat dans la liste, ou affine jusqu'à un seul", "Pick a candidate in the list, or narrow down to one");
 
@@ -458,8 +458,7 @@ public partial class ScanPage : UserControl
         if (_busy) return;
         if (Ctx.Session is not { Started: true } s)
         {
-            if (_rows.Count > 0) { _rows = new(); CandList.ItemsSource = _rows; }
-            CountText.Text = "";
+            if (_rows.Count > 0 || CountText.Text.Length > 0) ClearRows();
             return;
         }
         var list = s.Candidates(ListMax);
@@ -477,6 +476,13 @@ public partial class ScanPage : UserControl
             _rows[i].Value = (list[i].Address == probed ? "🧪 " : "") + FoundValue.FormatDisplay(list[i].Value);
         CountText.Text = Loc.Pick($"{s.Count:N0} candidat(s)", $"{s.Count:N0} candidate(s)")
             + (s.Count > ListMax ? Loc.Pick($" · {ListMax} affichés", $" · {ListMax} shown") : "");
+    }
+
+    private void ClearRows()
+    {
+        _rows = new();
+        CandList.ItemsSource = _rows;
+        CountText.Text = "";
     }
 
     private long? SelectedAddress() => (CandList.SelectedItem as CandidateRow)?.Address;
