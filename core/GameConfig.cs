@@ -1,4 +1,7 @@
+using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -27,9 +30,31 @@ public sealed class GameConfig
         Converters = { new JsonStringEnumConverter() },
     };
 
-    public List<string> CheckTarget(Process proc) => throw new NotImplementedException();
+    /// <summary>Warnings for the user when the running game isn't the build the profile was made on; empty when it is,
+    /// when the profile has no target, or when the game's executable can't be read.</summary>
+    public List<string> CheckTarget(Process proc)
+    {
+        if (Target is null) return new();
+        GameTarget live;
+        try { live = GameTarget.FromProcess(proc); }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or NotSupportedException or IOException or UnauthorizedAccessException)
+        { return new(); }
+        var diffs = Target.CompareTo(live);
+        if (diffs.Count == 0) return new();
+        var list = string.Join(", ", diffs);
+        return new() { Loc.Pick($"Build du jeu différent de celui du profil ({list}) : certains réglages peuvent ne plus marcher.",
+                                $"Game build differs from the profile's ({list}): some tweaks may not work.") };
+    }
 
-    public void Save(string? path, bool flagImported = false) => throw new NotImplementedException();
+    /// <summary>Writes the profile to <paramref name="path"/> atomically; <paramref name="flagImported"/> marks it as
+    /// edited by the app first.</summary>
+    public void Save(string? path, bool flagImported = false)
+    {
+        // A loaded profile always has a file; without one there is nowhere sensible to write.
+        if (path is null) throw new InvalidOperationException(Loc.Pick("ce profil n'a pas de fichier", "this profile has no file"));
+        if (flagImported) Imported = true;
+        AtomicFile.WriteAllText(path, JsonSerializer.Serialize(this, Json));
+    }
 }
 
 /// <summary>One tweak of a profile: where its value lives and what to write there.</summary>
@@ -101,7 +126,47 @@ public sealed class GameTarget
     /// <summary>The store's id of the game (Steam app id), when the store's files tell it.</summary>
     public string? StoreGameId { get; set; }
 
-    public static GameTarget FromProcess(Process proc) => throw new NotImplementedException();
+    /// <summary>Reads the running game's executable (throws when the process can't be queried).</summary>
+    public static GameTarget FromProcess(Process proc)
+        => FromFile(proc.MainModule?.FileName ?? throw new InvalidOperationException(Loc.Pick("exécutable du jeu introuvable", "game executable not found")));
 
-    public IReadOnlyList<string> CompareTo(GameTarget other) => throw new NotImplementedException();
+    internal static GameTarget FromFile(string exePath)
+    {
+        var info = new FileInfo(exePath);
+        var v = FileVersionInfo.GetVersionInfo(info.FullName);
+        var version = new Version(v.FileMajorPart, v.FileMinorPart, v.FileBuildPart, v.FilePrivatePart);
+        return new GameTarget
+        {
+            ExeName = info.Name,
+            FileVersion = version == new Version(0, 0, 0, 0) ? null : version.ToString(),
+            FileSize = info.Length,
+            Sha256 = HashOf(info),
+            StoreGameId = GameDiscovery.SteamAppIdFor(info.FullName)?.ToString(),
+        };
+    }
+
+    // Hashing a game's executable takes a while; the run page checks the build on the UI thread.
+    static readonly ConcurrentDictionary<(string, long, DateTime), string> Hashes = new();
+
+    static string HashOf(FileInfo info) => Hashes.GetOrAdd((info.FullName, info.Length, info.LastWriteTimeUtc), _ =>
+    {
+        using var s = info.OpenRead();
+        return Convert.ToHexStringLower(SHA256.HashData(s));
+    });
+
+    /// <summary>The differences from <paramref name="other"/>, for the user; empty when both are the same build. A field
+    /// missing on either side is not compared; the store id is not part of the build.</summary>
+    public IReadOnlyList<string> CompareTo(GameTarget other)
+    {
+        var diffs = new List<string>();
+        if (ExeName.Length > 0 && other.ExeName.Length > 0 && !string.Equals(ExeName, other.ExeName, StringComparison.OrdinalIgnoreCase))
+            diffs.Add($"exe {ExeName} ≠ {other.ExeName}");
+        if (FileVersion is { Length: > 0 } a && other.FileVersion is { Length: > 0 } b && a != b)
+            diffs.Add($"version {a} ≠ {b}");
+        if (FileSize > 0 && other.FileSize > 0 && FileSize != other.FileSize)
+            diffs.Add(Loc.Pick($"taille {FileSize} ≠ {other.FileSize} octets", $"size {FileSize} ≠ {other.FileSize} bytes"));
+        if (diffs.Count == 0 && Sha256 is { Length: > 0 } h && other.Sha256 is { Length: > 0 } o && !string.Equals(h, o, StringComparison.OrdinalIgnoreCase))
+            diffs.Add(Loc.Pick("empreinte SHA-256 différente", "different SHA-256"));
+        return diffs;
+    }
 }
