@@ -159,7 +159,7 @@ public sealed partial class ConfigStore
         var root = Path.GetFullPath(AppPaths.Configs);
         var ownFolder = dir.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
             && Directory.Exists(dir)
-            && !Directory.EnumerateFiles(dir, "*.json", SearchOption.AllDirectories).Any(f => !IsSameFile(f, file));
+            && !Directory.EnumerateFiles(dir, "*.json", SearchOption.AllDirectories).Any(f => !IsSameFile(f, file) && Read(f) is not null);
         if (ownFolder) Directory.Delete(dir, true);
         else File.Delete(file);
     }
