@@ -23,7 +23,7 @@ public static class CoverService
             var appId = int.TryParse(entry.Config.Target?.StoreGameId, out var id) ? id
                 : (await Task.Run(() => GameDiscovery.MatchForTrainer(entry, GameDiscovery.Discover().Where(g => g.Source == "Steam").ToList())))?.AppId;
             if (appId is not > 0) return false;
-            var bytes = await Http.GetByteArrayAsync($"https://cdn.cloudflare.steamstatic.com/steam/apps/{appId}/header.jpg");
+            var bytes = await Http.GetByteArrayAsync($"https://cdn.akamai.steamstatic.com/steam/apps/{appId}/header.jpg");
             var path = store.CoverPath(entry);
             await Task.Run(() =>
             {
