@@ -180,7 +180,6 @@ public sealed class CatalogClient : IDisposable
         try
         {
             using var req = new HttpRequestMessage(method, path);
-            req.Headers.Add("X-Catalog-Trigger", trigger.ToString().ToLowerInvariant());
             if (body is not null) req.Content = JsonContent.Create(body, body.GetType(), options: Wire);
             using var resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
             var text = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);

@@ -41,14 +41,14 @@ public sealed partial class ConfigStore
             ProcessName = trainer.ProcessName,
             Target = trainer.Target,
             Cheats = picked,
-            CatalogId = trainer.CatalogId,
+            CatalogId = EntryId(decision, trainer),
         };
         return new() { Path = Add(config), Config = config, Added = added, Skipped = skipped };
     }
 
     Entry? FindDestination(CommunityImportDecision decision, GameConfig trainer)
     {
-        if (!decision.CanProceed || trainer.CatalogId is not { } id) return null;
+        if (!decision.CanProceed || EntryId(decision, trainer) is not { } id) return null;
         return ListAll().FirstOrDefault(e => e.Config.CatalogId == id && (e.Config.Target, trainer.Target) switch
         {
             (null, null) => true,
@@ -56,4 +56,7 @@ public sealed partial class ConfigStore
             _ => false,
         });
     }
+
+    /// <summary>The catalog entry imported from: the decision's, which a migrated trainer may not carry.</summary>
+    static string? EntryId(CommunityImportDecision decision, GameConfig trainer) => decision.Trainer?.CatalogId ?? trainer.CatalogId;
 }
