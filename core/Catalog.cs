@@ -196,7 +196,7 @@ public sealed class CatalogClient : IDisposable
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (OperationCanceledException) { return CatalogResult<T>.Fail(CatalogStatus.NotFound, "timeout"); }
-        catch (HttpRequestException) { return CatalogResult<T>.Fail(CatalogStatus.NotFound, "unreachable"); }
+        catch (Exception ex) when (ex is HttpRequestException or ObjectDisposedException) { return CatalogResult<T>.Fail(CatalogStatus.NotFound, "unreachable"); }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or NotSupportedException)
         {
             return CatalogResult<T>.Fail(CatalogStatus.ValidationFailed, "bad_response");

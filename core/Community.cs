@@ -51,7 +51,7 @@ public static class CommunityImport
     }
 
     /// <summary>Same game: the store ids agree when both are known, else the executable names do.</summary>
-    internal static bool SameGame(GameTarget shared, GameTarget live, string? verifiedStoreGameId)
+    static bool SameGame(GameTarget shared, GameTarget live, string? verifiedStoreGameId)
         => !string.IsNullOrEmpty(verifiedStoreGameId) && !string.IsNullOrEmpty(shared.StoreGameId)
             ? shared.StoreGameId == verifiedStoreGameId
             : string.Equals(shared.ExeName, live.ExeName, StringComparison.OrdinalIgnoreCase);
