@@ -109,7 +109,7 @@ public sealed class CatalogTests
         using var _ = publisher;
         using var __ = voter;
         var id = (await client.PublishAsync(Sign(publisher))).Value!;
-        CatalogOutcomeReport Vote(bool works) => new(true, works, "1-5m", true);
+        CatalogOutcomeReport Vote(bool works) => new(true, works, "1m_5m", true);
 
         Assert.True((await client.SendActionAsync(voter.SignOutcome(id, Vote(false), DateTimeOffset.UtcNow), CatalogTrigger.Vote)).IsOk);
         Assert.True((await client.SendActionAsync(voter.SignOutcome(id, Vote(true), DateTimeOffset.UtcNow), CatalogTrigger.Vote)).IsOk);
@@ -135,7 +135,7 @@ public sealed class CatalogTests
         var id = (await open.PublishAsync(Sign(identity))).Value!;
 
         var lookup = await gated.LookupAsync(Profile().Target, null, trigger, default);
-        var action = await gated.SendActionAsync(identity.SignOutcome(id, new(true, true, "1-5m", true), DateTimeOffset.UtcNow), trigger);
+        var action = await gated.SendActionAsync(identity.SignOutcome(id, new(true, true, "1m_5m", true), DateTimeOffset.UtcNow), trigger);
         Assert.Equal((status, reason), (lookup.Status, lookup.Reason));
         Assert.Equal((status, reason), (action.Status, action.Reason));
         if (trigger == CatalogTrigger.Manual)
