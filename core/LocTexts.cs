@@ -27,6 +27,7 @@ public static partial class Loc
         ["Prev.Imported"] = ("{0} réglage(s) importé(s).", "{0} tweak(s) imported."),
         ["Prev.Invalid"] = ("Profil refusé ({0}).", "Profile rejected ({0})."),
         ["Prev.Issue.None"] = ("OK", "OK"),
+        ["Prev.Issue.Existing"] = ("déjà dans le profil", "already in the profile"),
         ["Prev.Issue.Unresolved"] = ("introuvable", "not found"),
         ["Prev.Issue.Blocked"] = ("bloqué", "blocked"),
         ["Prev.MigrateEmpty"] = ("Aucun réglage n'a pu être retrouvé dans cette version.", "No tweak could be found again in this build."),
