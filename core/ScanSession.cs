@@ -4,32 +4,232 @@ namespace GameTrainer.Core;
 public enum ScanFilter { Increased, Decreased, Unchanged, Changed, Exact }
 
 /// <summary>A scan for a value of one <see cref="ScanValueType"/> over the source's readable regions: a first scan with a
-/// known value or unknown (snapshot), refine steps, undo, and the candidates with their live values.</summary>
+/// known value or unknown (snapshot), refine steps, undo, and the candidates with their live values.
+/// Only writable regions are scanned (a value the game can't change is no tweak); addresses are aligned on the value size.</summary>
 public sealed partial class ScanSession
 {
-    /// <param name="min">With <paramref name="max"/>, bounds every candidate's value (inclusive); null = unbounded.</param>
-    public ScanSession(IMemorySource memory, string name, ScanValueType type, double? min = null, double? max = null) => throw new NotImplementedException();
+    const int Chunk = 64 * 1024;
+    const int Page = 4096;
 
-    public IMemorySource Memory => throw new NotImplementedException();
-    public string Name => throw new NotImplementedException();
-    public ScanValueType Type => throw new NotImplementedException();
-    public double? Min => throw new NotImplementedException();
-    public double? Max => throw new NotImplementedException();
+    /// <summary>A dense stretch of candidates: the memory copy and a bit per aligned slot from the first aligned address.</summary>
+    sealed record Block(long Base, byte[] Bytes, ulong[] Mask);
+
+    /// <summary>One step's candidates: dense blocks plus sparse ones as address/value arrays (address order). A block is
+    /// kept only while it costs less than 16 bytes per candidate, so memory stays near the scanned size at worst.</summary>
+    sealed record State(List<Block> Blocks, long[] Addr, double[] Prev, long Count);
+
+    sealed class Builder
+    {
+        public readonly List<Block> Blocks = new();
+        public readonly List<long> Addr = new();
+        public readonly List<double> Prev = new();
+        public long Count;
+
+        public State Build()
+        {
+            var addr = Addr.ToArray();
+            var prev = Prev.ToArray();
+            Array.Sort(addr, prev);
+            return new State(Blocks, addr, prev, Count);
+        }
+    }
+
+    delegate void BlockFn(long address, ReadOnlySpan<byte> bytes);
+
+    readonly int _size;
+    readonly object _gate = new();
+    readonly Stack<State> _undo = new();
+    State? _state;
+
+    /// <param name="min">With <paramref name="max"/>, bounds every candidate's value (inclusive); null = unbounded.</param>
+    public ScanSession(IMemorySource memory, string name, ScanValueType type, double? min = null, double? max = null)
+    {
+        Memory = memory;
+        Name = name;
+        Type = type;
+        Min = min;
+        Max = max;
+        _size = MemoryValues.SizeOf(type);
+    }
+
+    public IMemorySource Memory { get; }
+    public string Name { get; }
+    public ScanValueType Type { get; }
+    public double? Min { get; }
+    public double? Max { get; }
     /// <summary>True once the first scan ran.</summary>
-    public bool Started => throw new NotImplementedException();
+    public bool Started => _state is not null;
     /// <summary>Candidates left.</summary>
-    public int Count => throw new NotImplementedException();
+    public int Count => (int)Math.Min(int.MaxValue, _state?.Count ?? 0);
     /// <summary>Refine steps done since the first scan (undo takes one back).</summary>
-    public int Steps => throw new NotImplementedException();
-    public bool CanUndo => throw new NotImplementedException();
+    public int Steps { get { lock (_gate) return _undo.Count; } }
+    public bool CanUndo => Steps > 0;
 
     /// <summary>The first scan: every aligned address holding <paramref name="value"/>, or with null a snapshot of every value (unknown start).</summary>
-    public void FirstScan(double? value, CancellationToken ct = default) => throw new NotImplementedException();
+    public void FirstScan(double? value, CancellationToken ct = default)
+    {
+        var o = new Builder();
+        var buf = new byte[Chunk];
+        foreach (var r in Memory.Regions())
+        {
+            if (!r.Writable) continue;
+            for (long start = r.Base; start < r.Base + r.Size; start += Chunk)
+            {
+                ct.ThrowIfCancellationRequested();
+                ReadBlocks(start, (int)Math.Min(Chunk, r.Base + r.Size - start), buf,
+                    (a, live) => Collect(a, live, (_, v) => value is null || Matches(v, value.Value), o));
+            }
+        }
+        var state = o.Build();
+        lock (_gate)
+        {
+            _undo.Clear();
+            _state = state;
+        }
+    }
+
     /// <summary>Keeps the candidates whose live value passes <paramref name="filter"/> against their previous value
     /// (<see cref="ScanFilter.Exact"/> compares with <paramref name="value"/>).</summary>
-    public void Refine(ScanFilter filter, double? value = null, CancellationToken ct = default) => throw new NotImplementedException();
+    public void Refine(ScanFilter filter, double? value = null, CancellationToken ct = default)
+    {
+        var cur = _state ?? throw new InvalidOperationException(Loc.Pick("Aucun premier scan", "No first scan yet"));
+        if (filter == ScanFilter.Exact && value is null) throw new ArgumentNullException(nameof(value));
+        var target = value ?? 0;
+        var o = new Builder();
+        var buf = new byte[Chunk];
+        foreach (var blk in cur.Blocks)
+        {
+            ct.ThrowIfCancellationRequested();
+            ReadBlocks(blk.Base, blk.Bytes.Length, buf, (a, live) => Collect(a, live,
+                (s, v) => Old(blk, s) is { } old && Passes(filter, old, v, target), o));
+        }
+        var regions = Memory.Regions();
+        var ri = 0;
+        for (var i = 0; i < cur.Addr.Length;)
+        {
+            ct.ThrowIfCancellationRequested();
+            var start = cur.Addr[i];
+            while (ri < regions.Count && regions[ri].Base + regions[ri].Size <= start) ri++;
+            // one read for the candidates in the next window of their region
+            var end = ri < regions.Count && regions[ri].Base <= start ? Math.Min(start + Chunk, regions[ri].Base + regions[ri].Size) : start + _size;
+            var j = i + 1;
+            while (j < cur.Addr.Length && cur.Addr[j] + _size <= end) j++;
+            var from = i;
+            ReadBlocks(start, (int)(cur.Addr[j - 1] + _size - start), buf, (a, live) =>
+            {
+                for (var k = from; k < j; k++)
+                {
+                    var s = cur.Addr[k];
+                    if (s < a || s + _size > a + live.Length) continue;
+                    var v = MemoryValues.Decode(live[(int)(s - a)..], Type);
+                    if (!InBounds(v) || !Passes(filter, cur.Prev[k], v, target)) continue;
+                    o.Addr.Add(s);
+                    o.Prev.Add(v);
+                    o.Count++;
+                }
+            });
+            i = j;
+        }
+        var next = o.Build();
+        lock (_gate)
+        {
+            _undo.Push(cur);
+            _state = next;
+        }
+    }
+
     /// <summary>Restores the candidate set before the last refine step; false when there is none.</summary>
-    public bool Undo() => throw new NotImplementedException();
+    public bool Undo()
+    {
+        lock (_gate)
+        {
+            if (_undo.Count == 0) return false;
+            _state = _undo.Pop();
+            return true;
+        }
+    }
+
     /// <summary>Up to <paramref name="max"/> candidates with their live values (the last known one when unreadable).</summary>
-    public IReadOnlyList<(long Address, double Value)> Candidates(int max) => throw new NotImplementedException();
+    public IReadOnlyList<(long Address, double Value)> Candidates(int max)
+    {
+        var list = new List<(long, double)>();
+        if (_state is not { } st) return list;
+        foreach (var blk in st.Blocks)
+            for (var i = 0; i < blk.Mask.Length * 64 && list.Count < max; i++)
+                if ((blk.Mask[i >> 6] & (1UL << i)) != 0)
+                {
+                    var s = AlignUp(blk.Base) + (long)i * _size;
+                    list.Add((s, Memory.TryReadValue(s, Type, out var v) ? v : Old(blk, s)!.Value));
+                }
+        for (var i = 0; i < st.Addr.Length && list.Count < max; i++)
+            list.Add((st.Addr[i], Memory.TryReadValue(st.Addr[i], Type, out var v) ? v : st.Prev[i]));
+        return list;
+    }
+
+    /// <summary>Tests each aligned slot of a readable stretch; the passing ones go to <paramref name="o"/> as a dense block or,
+    /// when few, as address/value pairs.</summary>
+    void Collect(long a, ReadOnlySpan<byte> live, Func<long, double, bool> keep, Builder o)
+    {
+        var first = AlignUp(a);
+        var slots = (int)Math.Max(0, (a + live.Length - first) / _size);
+        var mask = new ulong[(slots + 63) >> 6];
+        var kept = 0;
+        for (var i = 0; i < slots; i++)
+        {
+            var s = first + (long)i * _size;
+            var v = MemoryValues.Decode(live[(int)(s - a)..], Type);
+            if (!InBounds(v) || !keep(s, v)) continue;
+            mask[i >> 6] |= 1UL << i;
+            kept++;
+        }
+        if (kept == 0) return;
+        o.Count += kept;
+        if (kept * 16L >= live.Length) { o.Blocks.Add(new Block(a, live.ToArray(), mask)); return; }
+        for (var i = 0; i < slots; i++)
+            if ((mask[i >> 6] & (1UL << i)) != 0)
+            {
+                var s = first + (long)i * _size;
+                o.Addr.Add(s);
+                o.Prev.Add(MemoryValues.Decode(live[(int)(s - a)..], Type));
+            }
+    }
+
+    /// <summary>The value a block holds for candidate <paramref name="s"/>; null when it isn't one.</summary>
+    double? Old(Block blk, long s)
+    {
+        var i = (s - AlignUp(blk.Base)) / _size;
+        if (s < blk.Base || i >= blk.Mask.Length * 64L || (blk.Mask[i >> 6] & (1UL << (int)i)) == 0) return null;
+        return MemoryValues.Decode(blk.Bytes.AsSpan((int)(s - blk.Base)), Type);
+    }
+
+    long AlignUp(long a) => (a + _size - 1) / _size * _size;
+
+    bool InBounds(double v) => double.IsFinite(v) && !(v < Min) && !(v > Max);
+
+    bool Matches(double v, double target) => Type is ScanValueType.Int32 or ScanValueType.Int64
+        ? v == Math.Round(target)
+        : Math.Abs(v - target) <= Math.Abs(target) * 1e-6;
+
+    bool Passes(ScanFilter f, double old, double live, double target) => f switch
+    {
+        ScanFilter.Increased => live > old,
+        ScanFilter.Decreased => live < old,
+        ScanFilter.Unchanged => live == old,
+        ScanFilter.Changed => live != old,
+        _ => Matches(live, target),
+    };
+
+    /// <summary>Reads [start, start + len) in one go, or page by page when that fails; hands each readable stretch to <paramref name="fn"/>.</summary>
+    void ReadBlocks(long start, int len, byte[] buf, BlockFn fn)
+    {
+        var span = buf.AsSpan(0, len);
+        if (Memory.TryRead(start, span)) { fn(start, span); return; }
+        for (var p = start; p < start + len;)
+        {
+            var next = Math.Min(start + len, (p / Page + 1) * Page);
+            var part = buf.AsSpan((int)(p - start), (int)(next - p));
+            if (Memory.TryRead(p, part)) fn(p, part);
+            p = next;
+        }
+    }
 }

@@ -19,13 +19,27 @@ public sealed class CheatRow : INotifyPropertyChanged
     public bool EditingParam { get; set; }
     public bool IsEditing { get; set; }
     public string EditName { get; set; } = "";
-    public string Name => throw new NotImplementedException();
-    public string OpLabel => throw new NotImplementedException();
-    public bool Pinned => throw new NotImplementedException();
-    public string PinGroup => throw new NotImplementedException();
-    public bool AutoEnable => throw new NotImplementedException();
-    public bool HasAuto => throw new NotImplementedException();
-    public bool IsLocked => throw new NotImplementedException();
+    public string Name => Spec.Name;
+    /// <summary>The operation's short name with the menu arrow.</summary>
+    public string OpLabel => Spec.Write.Operation switch
+    {
+        "set" => Loc.Pick("Écrire", "Set"),
+        "freeze" => Loc.Pick("Figer", "Freeze"),
+        "floor" => Loc.Pick("Plancher", "Floor"),
+        "ratchet" => Loc.Pick("Cliquet", "Ratchet"),
+        "add" => Loc.Pick("Ajouter", "Add"),
+        "subtract" => Loc.Pick("Soustraire", "Subtract"),
+        var op => op,
+    } + " ▾";
+    public bool Pinned => Spec.Pinned;
+    /// <summary>Group key: pinned rows form the first group, under the list's separator header.</summary>
+    public string PinGroup => Pinned ? "pinned" : "rest";
+    public bool AutoEnable => Spec.AutoEnable;
+    /// <summary>Auto-enable applies to the lasting operations, not to the one-shot add / subtract.</summary>
+    public bool HasAuto => Spec.Write.Operation is not ("add" or "subtract");
+    /// <summary>The tweak's address resolves in the attached game.</summary>
+    public bool IsLocked => ResolvedAddr is not null;
     public void Refresh() => PropertyChanged?.Invoke(this, new(null));
-    public void NotifyLive() => throw new NotImplementedException();
+    /// <summary>Notifies the live value only, leaving the parameter box being edited alone.</summary>
+    public void NotifyLive() => PropertyChanged?.Invoke(this, new(nameof(Value)));
 }
