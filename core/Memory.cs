@@ -79,7 +79,8 @@ public sealed class GameMemory : IMemorySource, IDisposable
     {
         var now = Environment.TickCount64;
         if (_modules is { } m && now - _modulesAt < ModuleCacheMs) return m;
-        _modules = MemoryNative.ListModules(_h) ?? _modules ?? [];
+        try { _modules = MemoryNative.ListModules(_h) ?? _modules ?? []; }
+        catch (ObjectDisposedException) { return _modules ?? []; }
         _modulesAt = now;
         return _modules;
     }
@@ -154,7 +155,7 @@ public static class ProcessFinder
     internal static List<string> MatchAntiCheats(IEnumerable<string> names)
     {
         var lower = names.Select(n => n.ToLowerInvariant()).ToHashSet();
-        return AntiCheats.Where(ac => lower.Any(n => ac.Prefixes.Any(n.StartsWith))).Select(ac => ac.Name).ToList();
+        return AntiCheats.Where(ac => lower.Any(n => ac.Prefixes.Any(p => n.StartsWith(p, StringComparison.Ordinal)))).Select(ac => ac.Name).ToList();
     }
 
     /// <summary>The running processes named <paramref name="processName"/> (with or without ".exe"); the caller disposes each.</summary>
