@@ -440,6 +440,7 @@ public partial class ScanPage : UserControl
         }
         // The candidate is the tweak now: its probe is forgotten, not restored.
         s.Keep(pick.Address);
+        _ = AddChainAsync(spec, s.Memory, pick.Address);
         var msg = created
             ? Loc.Pick($"✓ Profil créé avec « {name} » {hotkey}", $"✓ Profile created with '{name}' {hotkey}")
             : Loc.Pick($"✓ « {name} » ajouté au profil {hotkey}", $"✓ '{name}' added to the profile {hotkey}");
@@ -448,6 +449,20 @@ public partial class ScanPage : UserControl
         ToastOverlay.Show(msg, ToastOverlay.Kind.On);
         _w.GoTo(Pg.Overlay);
         return null;
+    }
+
+    /// <summary>Looks for a module-relative pointer chain to the new tweak off the UI thread, so the profile finds the
+    /// value again after a restart; saved when the same profile is still loaded.</summary>
+    private async Task AddChainAsync(CheatSpec spec, IMemorySource mem, long address)
+    {
+        try
+        {
+            var chains = await Task.Run(() => MirrorFinder.ResolveChains(mem, new[] { address }));
+            if (chains.Count == 0 || !ReferenceEquals(Ctx.Memory, mem) || Ctx.Config is not { } cfg || !cfg.Cheats.Contains(spec)) return;
+            spec.Pointers = chains;
+            cfg.Save(Ctx.ConfigPath, flagImported: true);
+        }
+        catch (Exception ex) { Ctx.Telemetry.TrackException(ex, "scan_chain"); }
     }
 
     // ---- candidates list -----------------------------------------------------
