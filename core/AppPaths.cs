@@ -28,8 +28,8 @@ public static class AppPaths
     public static string UiState => Path.Combine(Home, "ui-state.json");
     public static string License => Path.Combine(Home, "license.json");
 
-    /// <summary>Copies a legacy folder's files into the home, keeping their relative paths; a file already in the home
-    /// that is as new or newer stays.</summary>
+    /// <summary>Copies a legacy folder's files into the home once, keeping their relative paths; a file already in the home
+    /// that is as new or newer stays. Migrated files are listed in the home, so one the user deleted since stays deleted.</summary>
     public static void MigrateFrom(string legacyDir)
     {
         try
@@ -41,12 +41,18 @@ public static class AppPaths
             // A folder named "configs" holds profiles: they go into the home's configs folder.
             var target = string.Equals(Path.GetFileName(source.TrimEnd(Path.DirectorySeparatorChar)), "configs", StringComparison.OrdinalIgnoreCase)
                 ? Configs : home;
+            var ledger = Path.Combine(home, "migrated.txt");
+            var done = File.Exists(ledger) ? File.ReadAllLines(ledger).ToHashSet(StringComparer.OrdinalIgnoreCase) : new HashSet<string>();
             foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
             {
+                if (done.Contains(file)) continue;
                 var dest = Path.Combine(target, Path.GetRelativePath(source, file));
-                if (File.Exists(dest) && File.GetLastWriteTimeUtc(dest) >= File.GetLastWriteTimeUtc(file)) continue;
-                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                File.Copy(file, dest, overwrite: true);
+                if (!File.Exists(dest) || File.GetLastWriteTimeUtc(dest) < File.GetLastWriteTimeUtc(file))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                    File.Copy(file, dest, overwrite: true);
+                }
+                File.AppendAllLines(ledger, [file]);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* the legacy files stay where they are */ }

@@ -74,7 +74,7 @@ public sealed partial class ConfigStore
     public static IReadOnlyList<Entry> FindOldBuilds(IReadOnlyList<Entry> entries)
     {
         var old = new HashSet<Entry>(ReferenceEqualityComparer.Instance);
-        foreach (var game in entries.Where(e => e.Config.Target is not null).GroupBy(e => ExeKey(e.Config), StringComparer.OrdinalIgnoreCase))
+        foreach (var game in entries.Where(e => e.Config.Target is not null).GroupBy(e => ExeKey(e.Config) + "|" + e.Config.Target!.StoreGameId, StringComparer.OrdinalIgnoreCase))
         {
             var newest = game.MaxBy(Newness)!.Config.Target!;
             foreach (var e in game)
@@ -181,10 +181,11 @@ public sealed partial class ConfigStore
     static bool SameBuild(GameTarget? profile, GameTarget? live)
         => profile is null || (live is not null && profile.CompareTo(live).Count == 0);
 
-    /// <summary>Orders a game's profiles by the build's file version, then by when the profile was written.</summary>
+    /// <summary>Orders a game's profiles by the build's file version, then by when the profile was created (its folder:
+    /// a save or a rename rewrites the file).</summary>
     static (Version, DateTime) Newness(Entry e)
         => (Version.TryParse(e.Config.Target?.FileVersion, out var v) ? v : new Version(0, 0),
-            File.Exists(e.Path) ? File.GetLastWriteTimeUtc(e.Path) : DateTime.MinValue);
+            Path.GetDirectoryName(e.Path) is { } dir && Directory.Exists(dir) ? Directory.GetCreationTimeUtc(dir) : DateTime.MinValue);
 }
 
 /// <summary>A running game as the library sees it: its build, and the store's id where the store's files tell it.</summary>

@@ -82,6 +82,8 @@ public static partial class GameNaming
     /// <summary>A readable game name from a store or executable name: "dark_souls-x64.exe" → "Dark Souls X64", "HollowKnight" → "Hollow Knight".</summary>
     public static string Prettify(string name)
     {
+        // A name with spaces is already a store's title ("BioShock Infinite", "Shadow of the Tomb Raider").
+        if (name.Trim().Contains(' ')) return name.Trim();
         var n = name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name[..^4] : name;
         n = CamelBoundary().Replace(n.Replace('_', ' ').Replace('-', ' '), "$1 $2");
         var words = n.Split(' ', StringSplitOptions.RemoveEmptyEntries)

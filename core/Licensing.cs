@@ -17,17 +17,19 @@ public sealed class LicenseStore
 
     readonly string _path;
     readonly string? _endpoint;
-    volatile LicenseStatus _status = new();
+    LicenseStatus _status = new();
 
     public LicenseStore(string path)
     {
         _path = path;
         _endpoint = ResolveEndpoint(Environment.GetEnvironmentVariable(EndpointVariable), AppPaths.IsCustomHomeOverride);
         var key = ReadKey(path);
+        var initial = _status;
         StartupCheck = key is null ? Task.CompletedTask : Task.Run(async () =>
         {
-            _status = await CheckAsync(key).ConfigureAwait(false);
-            Changed?.Invoke();
+            // An activation in the dialog meanwhile is newer than this answer for the stored key.
+            var answer = await CheckAsync(key).ConfigureAwait(false);
+            if (Interlocked.CompareExchange(ref _status, answer, initial) == initial) Changed?.Invoke();
         });
     }
 
@@ -37,8 +39,8 @@ public sealed class LicenseStore
     /// <summary>The background check of the stored key started by the constructor.</summary>
     internal Task StartupCheck { get; }
 
-    public bool IsPro => _status.IsPro;
-    public LicenseStatus Status => _status;
+    public bool IsPro => Volatile.Read(ref _status).IsPro;
+    public LicenseStatus Status => Volatile.Read(ref _status);
     public bool HasAccess(ProFeature feature) => IsPro;
 
     /// <summary>Asks the licence server about <paramref name="key"/>; a key it accepts is kept in <c>license.json</c>.
@@ -50,7 +52,7 @@ public sealed class LicenseStore
         var status = await CheckAsync(key).ConfigureAwait(false);
         if (!status.IsPro) return false;
         AtomicFile.WriteAllText(_path, new JsonObject { ["key"] = key }.ToJsonString());
-        _status = status;
+        Volatile.Write(ref _status, status);
         Changed?.Invoke();
         return true;
     }
@@ -69,17 +71,19 @@ public sealed class LicenseStore
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException) { return null; }
     }
 
-    /// <summary>POSTs the key to <c>{endpoint}/validate</c>; only a success answer with <c>"valid": true</c> gives Pro.
-    /// No server, a refusal or any failure gives the free tier.</summary>
+    /// <summary>POSTs the key to <c>{endpoint}/validate</c>; only a success answer with <c>"valid": true</c> from the
+    /// built-in licence server gives Pro. No server, a refusal, any failure, or an overridden server (a local stand-in,
+    /// a test: it can only refuse) gives the free tier.</summary>
     async Task<LicenseStatus> CheckAsync(string key)
     {
         if (_endpoint is null) return new LicenseStatus();
+        bool canGrant = _endpoint == DefaultEndpoint;
         try
         {
             using var resp = await Http.PostAsJsonAsync(_endpoint + "/validate", new { key }).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode) return new LicenseStatus();
             var answer = JsonNode.Parse(await resp.Content.ReadAsStringAsync().ConfigureAwait(false));
-            if (answer?["valid"]?.GetValue<bool>() != true) return new LicenseStatus();
+            if (!canGrant || answer?["valid"]?.GetValue<bool>() != true) return new LicenseStatus();
             var until = answer["updatesUntilUtc"]?.GetValue<DateTimeOffset>();
             return new LicenseStatus { IsPro = true, Payload = new LicensePayload { UpdatesUntilUtc = until } };
         }

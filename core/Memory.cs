@@ -22,7 +22,13 @@ public sealed class GameMemory : IMemorySource, IDisposable
     public static GameMemory Open(int pid)
     {
         var h = MemoryNative.OpenProcess(Access, false, pid);
-        if (h.IsInvalid) throw new Win32Exception(Marshal.GetLastPInvokeError());
+        if (h.IsInvalid)
+        {
+            var error = Marshal.GetLastPInvokeError();
+            // ERROR_INVALID_PARAMETER: no process has this id any more.
+            if (error == 87) throw new ArgumentException($"Process {pid} is not running.", nameof(pid));
+            throw new Win32Exception(error);
+        }
         var bitness = 8;
         if (!Environment.Is64BitOperatingSystem) bitness = 4;
         else if (MemoryNative.IsWow64Process(h, out var wow)) bitness = wow ? 4 : 8;
@@ -107,6 +113,8 @@ public static class ProcessFinder
         ("HoYoverse mhyprot", ["mhyprot"]),
     ];
 
+    static readonly string[] AlwaysOnServices = ["vgc", "vgtray", "pnkbstr", "faceit"];
+
     public static void TryEnableDebugPrivilege()
     {
         if (!MemoryNative.OpenProcessToken(MemoryNative.GetCurrentProcess(), MemoryNative.TOKEN_ADJUST_PRIVILEGES | MemoryNative.TOKEN_QUERY, out var token)) return;
@@ -147,6 +155,8 @@ public static class ProcessFinder
         foreach (var p in Process.GetProcesses())
             using (p)
                 try { running.Add(p.ProcessName); } catch (InvalidOperationException) { }
+        // Services that stay up whether or not their game runs say nothing of this game: for them only its modules count.
+        running.RemoveAll(n => AlwaysOnServices.Any(p => n.StartsWith(p, StringComparison.OrdinalIgnoreCase)));
         found = MatchAntiCheats((modules ?? []).Select(m => m.Name).Concat(running));
         return modules is not null;
     }
@@ -506,7 +516,7 @@ static unsafe partial class MemoryNative
         public uint State, Protect, Type;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     public struct TOKEN_PRIVILEGES { public uint PrivilegeCount; public long Luid; public uint Attributes; }
 
     [StructLayout(LayoutKind.Sequential)]

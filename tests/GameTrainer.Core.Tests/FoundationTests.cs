@@ -53,7 +53,7 @@ public class FoundationTests
     public void StartupLanguageFollowsTheSavedCode(string saved, AppLang expected) => Assert.Equal(expected, Loc.ResolveStartup(saved));
 
     [Fact]
-    public void HomeFollowsTheOverrideAndMigrationKeepsNewerFiles()
+    public void HomeFollowsTheOverrideAndMigrationKeepsNewerFilesOnce()
     {
         using var home = new TempHome();
         Assert.True(AppPaths.IsCustomHomeOverride);
@@ -69,7 +69,11 @@ public class FoundationTests
             File.SetLastWriteTimeUtc(Path.Combine(legacy, "hotkeys.json"), DateTime.UtcNow.AddDays(-1));
             AppPaths.MigrateFrom(legacy);
             Assert.Equal("new", File.ReadAllText(AppPaths.Hotkeys));
-            Assert.True(File.Exists(Path.Combine(AppPaths.Configs, "game", "game.json")));
+            var migrated = Path.Combine(AppPaths.Configs, "game", "game.json");
+            Assert.True(File.Exists(migrated));
+            File.Delete(migrated);
+            AppPaths.MigrateFrom(legacy);
+            Assert.False(File.Exists(migrated));
         }
         finally { Directory.Delete(legacy, true); }
     }
@@ -109,5 +113,6 @@ public class FoundationTests
     [InlineData("dark_souls-remastered.exe", "Dark Souls Remastered")]
     [InlineData("HollowKnight", "Hollow Knight")]
     [InlineData("ELDEN RING", "ELDEN RING")]
+    [InlineData("BioShock Infinite", "BioShock Infinite")]
     public void GameNamesArePrettified(string raw, string expected) => Assert.Equal(expected, GameNaming.Prettify(raw));
 }
