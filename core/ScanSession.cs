@@ -206,9 +206,11 @@ public sealed partial class ScanSession
 
     bool WithinBounds(double v) => double.IsFinite(v) && !(v < Min) && !(v > Max);
 
+    /// <summary>Integers match the rounded target; a float matches a whole target within 1 (games print it rounded or
+    /// truncated), else within a relative 1e-6.</summary>
     bool MatchesValue(double v, double target) => Type is ScanValueType.Int32 or ScanValueType.Int64
         ? v == Math.Round(target)
-        : Math.Abs(v - target) <= Math.Abs(target) * 1e-6;
+        : target == Math.Floor(target) ? Math.Abs(v - target) < 1 : Math.Abs(v - target) <= Math.Abs(target) * 1e-6;
 
     bool PassesFilter(ScanFilter f, double old, double live, double target) => f switch
     {

@@ -43,7 +43,8 @@ public class PatchEngineTests
         mem.SetPointer(game + 0x10, heap);
         mem.SetPointer(heap + 0x20, heap + 0x100);
         mem.Set(heap + 0x108, I32, 77);
-        var spec = new CheatSpec { Name = "Vie", Pointers = { new PointerChain { Module = "game.exe", BaseOffset = 0x10, Offsets = { 0x20, 0x8 } } } };
+        // The scan also keeps the address it found: a broken chain must not fall back to it.
+        var spec = new CheatSpec { Name = "Vie", Address = heap + 0x108, Pointers = { new PointerChain { Module = "game.exe", BaseOffset = 0x10, Offsets = { 0x20, 0x8 } } } };
         using var eng = new PatchEngine(mem);
 
         Assert.Equal(heap + 0x108, eng.ResolveAll(Config(spec))["Vie"]);

@@ -72,4 +72,16 @@ public class ScanSessionTests
         Assert.Equal(heap + 0x40, hit.Address);
         Assert.Equal(value, hit.Value, 5);
     }
+
+    [Fact]
+    public void FloatMatchesTheWholeNumberTheGamePrints()
+    {
+        var mem = new FakeMemory();
+        var heap = mem.AddRegion(0x10000, 0x1000);
+        mem.Set(heap + 0x40, ScanValueType.Float, 74.6);
+        mem.Set(heap + 0x80, ScanValueType.Float, 76.2);
+        var scan = new ScanSession(mem, "x", ScanValueType.Float);
+        scan.FirstScan(75);
+        Assert.Equal(heap + 0x40, Assert.Single(scan.Candidates(10)).Address);
+    }
 }
