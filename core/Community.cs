@@ -95,13 +95,9 @@ public static class CommunityPreview
         return new() { Cheats = cheats, SelectableCount = cheats.Count(c => c.Selectable), IsBlocked = result.IsBlocked };
     }
 
-    /// <summary>The current value through the first chain that resolves and reads, else the direct address.</summary>
+    /// <summary>The current value where the tweak resolves.</summary>
     static double? Read(IMemorySource mem, CheatSpec c)
-    {
-        foreach (var chain in c.Pointers)
-            if (chain.Resolve(mem) is { } a && mem.TryReadValue(a, c.Type, out var v)) return v;
-        return c.Address is { } addr && mem.TryReadValue(addr, c.Type, out var d) ? d : null;
-    }
+        => c.Resolve(mem) is { } a && mem.TryReadValue(a, c.Type, out var v) ? v : null;
 
     static CommunityPreviewCheat Row(CheatSpec c, double? value, CommunityPreviewIssue issue) => new()
     {

@@ -84,8 +84,7 @@ public static partial class GameNaming
     {
         // A name with spaces is already a store's title ("BioShock Infinite", "Shadow of the Tomb Raider").
         if (name.Trim().Contains(' ')) return name.Trim();
-        var n = name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name[..^4] : name;
-        n = CamelBoundary().Replace(n.Replace('_', ' ').Replace('-', ' '), "$1 $2");
+        var n = CamelBoundary().Replace(ConfigStore.StripExe(name).Replace('_', ' ').Replace('-', ' '), "$1 $2");
         var words = n.Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Select(w => w.Any(char.IsUpper) ? w : char.ToUpperInvariant(w[0]) + w[1..]);
         var pretty = string.Join(' ', words);

@@ -69,12 +69,22 @@ public sealed class CheatSpec
     /// <summary>The value the scan found it holding.</summary>
     public double? ScanValue { get; set; }
     public ScanValueType Type { get; set; } = ScanValueType.Int32;
-    /// <summary>A direct address, used when no pointer chain resolves.</summary>
+    /// <summary>The address the scan found; used only by a tweak without pointer chains.</summary>
     public long? Address { get; set; }
     /// <summary>Pointer chains to the value, tried in order.</summary>
     public List<PointerChain> Pointers { get; set; } = new();
     /// <summary>Chains to the HUD copies of the value, written together with it.</summary>
     public List<PointerChain> MirrorPointers { get; set; } = new();
+
+    /// <summary>The first pointer chain that leads to readable memory; a tweak without chains uses its direct address if
+    /// readable. A tweak whose chains all broke is unresolved (stale), never sent back to its old address.</summary>
+    public long? Resolve(IMemorySource mem)
+    {
+        Span<byte> probe = stackalloc byte[MemoryValues.SizeOf(Type)];
+        foreach (var chain in Pointers)
+            if (chain.Resolve(mem) is { } a && mem.TryRead(a, probe)) return a;
+        return Pointers.Count == 0 && Address is { } d && mem.TryRead(d, probe) ? d : null;
+    }
 }
 
 /// <summary>What a tweak writes: the operation (set, freeze, floor, ratchet, add, subtract) and its parameters.</summary>
@@ -98,8 +108,13 @@ public sealed class PointerChain
     public List<long> Offsets { get; set; } = new();
 
     /// <summary>The final address, or null when the module is missing or a pointer can't be read.</summary>
-    public long? Resolve(IMemorySource mem)
+    public long? Resolve(IMemorySource mem) => Walk(mem, out var whole) is { } a && whole ? a : null;
+
+    /// <summary>The address the chain reaches before its first unreadable or null pointer (its end when
+    /// <paramref name="whole"/>); null when the module is missing.</summary>
+    internal long? Walk(IMemorySource mem, out bool whole)
     {
+        whole = false;
         long addr = BaseOffset;
         if (Module is not null)
         {
@@ -108,9 +123,10 @@ public sealed class PointerChain
         }
         foreach (var off in Offsets)
         {
-            if (mem.ReadPointer(addr) is not { } p || p == 0) return null;
+            if (mem.ReadPointer(addr) is not { } p || p == 0) return addr;
             addr = p + off;
         }
+        whole = true;
         return addr;
     }
 }

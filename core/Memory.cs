@@ -408,15 +408,7 @@ public sealed class PatchEngine : IDisposable
         return t;
     }
 
-    /// <summary>The first pointer chain that leads to readable memory; a tweak without chains uses its direct address if
-    /// readable. A tweak whose chains all broke is unresolved (stale), never sent back to its old address.</summary>
-    long? Resolve(CheatSpec spec)
-    {
-        Span<byte> probe = stackalloc byte[MemoryValues.SizeOf(spec.Type)];
-        foreach (var chain in spec.Pointers)
-            if (chain.Resolve(_mem) is { } a && _mem.TryRead(a, probe)) return a;
-        return spec.Pointers.Count == 0 && spec.Address is { } d && _mem.TryRead(d, probe) ? d : null;
-    }
+    long? Resolve(CheatSpec spec) => spec.Resolve(_mem);
 
     long[] ResolveMirrors(CheatSpec spec, long main) =>
         spec.MirrorPointers.Select(c => c.Resolve(_mem)).OfType<long>().Where(a => a != main).Distinct().ToArray();

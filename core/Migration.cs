@@ -75,7 +75,7 @@ public static class VersionMigrator
         var pattern = MirrorFinder.Pattern(spec.Type, value);
         var centres = new List<long>();
         if (spec.Address is { } a) centres.Add(a);
-        centres.AddRange(spec.Pointers.Select(c => LastReached(mem, c)).OfType<long>());
+        centres.AddRange(spec.Pointers.Select(c => c.Walk(mem, out _)).OfType<long>());
         foreach (var c in centres)
         {
             long? best = null;
@@ -89,22 +89,6 @@ public static class VersionMigrator
         return null;
     }
 
-    /// <summary>The address a chain reaches before its first unreadable or null pointer (its end when it holds).</summary>
-    static long? LastReached(IMemorySource mem, PointerChain chain)
-    {
-        long addr = chain.BaseOffset;
-        if (chain.Module is not null)
-        {
-            if (mem.FindModule(chain.Module) is not { } m) return null;
-            addr += m.Base;
-        }
-        foreach (var off in chain.Offsets)
-        {
-            if (mem.ReadPointer(addr) is not { } p || p == 0) return addr;
-            addr = p + off;
-        }
-        return addr;
-    }
 
     /// <summary>Saves the migrated profile as a new profile beside the old build's one (which stays), copying the
     /// old profile's cover; returns the new profile and its path.</summary>
