@@ -1100,7 +1100,7 @@ public partial class RunPage : UserControl
         // Ending any previous capture first ensures OnCaptureKey is never subscribed twice.
         EndCapture();
         _captureRow = row;
-        ((Button)s).Content = "…";
+        ((Button)s).SetCurrentValue(ContentControl.ContentProperty, "…");
         _w.PreviewKeyDown += OnCaptureKey;
         _w.Status(Loc.Pick("Appuie la nouvelle touche pour [" + row.Spec.Name + "] (Suppr = effacer, Échap = annuler)", "Press new key for [" + row.Spec.Name + "] (Delete = clear, Esc = cancel)"), false);
     }

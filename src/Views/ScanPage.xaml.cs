@@ -587,8 +587,8 @@ public partial class ScanPage : UserControl
     {
         if (_watch is not null) return;
         var win = new WatchBoxWindow(
-            dir => Step(dir == Direction.Up ? "▢ ↑" : "▢ ↓", (s, ct) => s.RefineBy(dir, ct), false) is null,
-            value => Step("▢ = " + FoundValue.FormatDisplay(value), (s, ct) => s.RefineExact(value, ct), false) is null,
+            dir => Ctx.Session?.ProbedAddress is null && Step(dir == Direction.Up ? "▢ ↑" : "▢ ↓", (s, ct) => s.RefineBy(dir, ct), false) is null,
+            value => Ctx.Session?.ProbedAddress is null && Step("▢ = " + FoundValue.FormatDisplay(value), (s, ct) => s.RefineExact(value, ct), false) is null,
             () => Ctx.License.IsPro ? 2 : 1,
             (ev, detail, auth) => Ctx.Telemetry.Track("watchbox_" + ev, new Dictionary<string, object?> { ["detail"] = detail, ["auth"] = auth }));
         win.Closed += (_, _) => { if (ReferenceEquals(_watch, win)) _watch = null; };
@@ -599,11 +599,17 @@ public partial class ScanPage : UserControl
     private void OnOpenHotkeys(object sender, RoutedEventArgs e)
     {
         // HotkeysWindow writes the map to TrainerContext.HotkeysPath (AppPaths.Hotkeys) before calling back.
-        new HotkeysWindow(Ctx.Map, map =>
+        // The global hook is off while the editor captures, so a bound key reaches the editor, not its action.
+        Ctx.Hook?.Dispose();
+        Ctx.Hook = null;
+        try
         {
-            Ctx.Map = map;
-            _w.RebuildHook();
-            RefreshLocale();
-        }) { Owner = _w }.ShowDialog();
+            new HotkeysWindow(Ctx.Map, map =>
+            {
+                Ctx.Map = map;
+                RefreshLocale();
+            }) { Owner = _w }.ShowDialog();
+        }
+        finally { _w.RebuildHook(); }
     }
 }
