@@ -330,12 +330,14 @@ public sealed class FluidWrapPanel : Panel
         int inRow = 0;
         double totalHeight = 0;
         double rowHeight = 0;
+        double widest = MinItemWidth;
         foreach (UIElement child in InternalChildren)
         {
             // Height is left unbounded so each child reports its natural height for the row to
             // take.
             child.Measure(new Size(cellWidth, double.PositiveInfinity));
             rowHeight = Math.Max(rowHeight, child.DesiredSize.Height);
+            widest = Math.Max(widest, child.DesiredSize.Width);
             if (++inRow == cols)
             {
                 totalHeight += rowHeight + Spacing;
@@ -345,8 +347,9 @@ public sealed class FluidWrapPanel : Panel
         }
         // Every completed row added a trailing Spacing. A partial last row adds its height with no
         // gap, while a full last row takes back the surplus gap. With no children, 0 - Spacing
-        // would be negative, so the result is clamped to 0.
-        return new Size(constraint.Width, Math.Max(0, inRow > 0
+        // would be negative, so the result is clamped to 0. An unbounded width asks for the one
+        // column's width, as layout refuses an infinite desired size.
+        return new Size(double.IsInfinity(constraint.Width) ? widest : constraint.Width, Math.Max(0, inRow > 0
             ? totalHeight + rowHeight
             : totalHeight - Spacing));
     }

@@ -578,7 +578,15 @@ public partial class RunPage : UserControl
             // Dernier réglage → le profil vide est supprimé du disque, retour au scan.
             if (_w.Ctx.ConfigPath is { } p)
             {
-                try { _w.Ctx.Store.Delete(new ConfigStore.Entry(p, cfg, isLocal: true)); } catch { /* déjà absent */ }
+                try { _w.Ctx.Store.Delete(new ConfigStore.Entry(p, cfg, isLocal: true)); }
+                catch (DirectoryNotFoundException) { /* déjà absent */ }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    // The file stays on disk: the profile is kept, saved empty, and the user is told.
+                    SaveCfg(); Sub.Text = $"0 {Loc.Pick("réglage(s)", "tweak(s)")}";
+                    _w.Status(Loc.Pick($"✗ profil vide non supprimé : {ex.Message}", $"✗ empty profile not deleted: {ex.Message}"), false);
+                    return;
+                }
                 _w.Ctx.Config = null;
                 _w.Ctx.ConfigPath = null;
                 _w.Status(Loc.Pick($"Dernier réglage « {row.Spec.Name} » retiré : profil vide supprimé, prêt à rescanner.", $"Last tweak \"{row.Spec.Name}\" removed: empty profile deleted, ready to scan."), false);
